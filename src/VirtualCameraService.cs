@@ -92,7 +92,7 @@ public sealed class VirtualCameraService
     {
         lock (_lock)
         {
-            if (_mfCamera != IntPtr.Zero) StopMfCamera();
+            StopMfCamera();
             _view?.Dispose();
             _file?.Dispose();
             (_view, _file, _frameNumber) = (null, null, 0);

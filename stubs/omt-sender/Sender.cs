@@ -100,8 +100,9 @@ public sealed class Sender : IDisposable
         int pos = 0;
         string NextToken()
         {
+            // Skips white space and comments, which run from '#' to the end of the line.
             while (char.IsWhiteSpace((char)bytes[pos]) || bytes[pos] == '#')
-                if (bytes[pos] == '#') while (bytes[pos] != '\n') pos++; else pos++;
+                pos = bytes[pos] == '#' ? Array.IndexOf(bytes, (byte)'\n', pos) : pos + 1;
             int start = pos;
             while (!char.IsWhiteSpace((char)bytes[pos])) pos++;
             return Encoding.ASCII.GetString(bytes, start, pos - start);
