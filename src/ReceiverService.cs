@@ -55,8 +55,9 @@ public sealed class ReceiverService : IDisposable
     {
         lock (_lock)
         {
-            // lock is re-entrant, so calling Disconnect while holding _lock does not deadlock.
-            if (_session?.Connected == true) Disconnect();
+            // lock is re-entrant, so calling Disconnect while holding _lock does not deadlock. A
+            // session whose receive loop failed is torn down too.
+            if (_session != null) Disconnect();
 
             // Cannot connect to sources without the OMT library
             if (!_discovery.IsAvailable)
