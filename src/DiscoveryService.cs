@@ -163,23 +163,23 @@ public sealed class DiscoveryService : IDisposable
     private static SourceInfo ParseAddress(string address)
     {
         string name = address.Trim();
-        string dname = name;
-        string ssource = "";
+        string deviceName = name;
+        string sourceName = "";
         // For "Desk (Cam 1)", DeviceName is "Desk" and SourceName is "Cam 1". Without parentheses,
         // or with '(' at index 0, SourceName stays empty.
         var open = name.IndexOf('(');
         var close = name.LastIndexOf(')');
         if (open > 0 && close > open)
         {
-            dname = name[..open].Trim();
-            ssource = name[(open + 1)..close].Trim();
+            deviceName = name[..open].Trim();
+            sourceName = name[(open + 1)..close].Trim();
         }
         return new SourceInfo
         {
             Id = MakeId(name),
             FullName = name,
-            DeviceName = dname,
-            SourceName = ssource,
+            DeviceName = deviceName,
+            SourceName = sourceName,
             IsAvailable = true,
             DiscoveredAt = DateTime.UtcNow,
             LastSeenAt = DateTime.UtcNow,
