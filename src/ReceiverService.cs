@@ -216,7 +216,7 @@ public sealed class ReceiverService : IDisposable
         }
         finally
         {
-            try { ((IDisposable?)receiver)?.Dispose(); } catch (Exception ex) { _logger.LogWarning(ex, "Error disposing receiver"); }
+            try { receiver.Dispose(); } catch (Exception ex) { _logger.LogWarning(ex, "Error disposing receiver"); }
         }
 
         _logger.LogInformation("Receive loop ended for: {Address}", session.Address);
