@@ -56,11 +56,12 @@ public sealed class OMTDiscovery
 
     public string[] GetAddresses()
     {
-        using var client = OMTSettings.ConnectToServer(500);
+        // One slow answer would mark every source lost, so the server gets the same time as a receiver.
+        using var client = OMTSettings.ConnectToServer(2000);
         if (client == null) return [];
         try
         {
-            client.ReceiveTimeout = 500;
+            client.ReceiveTimeout = 2000;
             var stream = client.GetStream();
             stream.Write("LIST\n"u8);
             return new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
