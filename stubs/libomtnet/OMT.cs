@@ -34,13 +34,16 @@ public sealed class OMTSettings
     public void SetString(string name, string value) => _values[name] = value;
     public string? GetString(string name) => _values.TryGetValue(name, out var v) ? v : null;
 
-    internal static TcpClient? ConnectToServer(int timeoutMs)
+    // Discovery queries get a receiver's time too: one slow answer would mark every source lost.
+    internal const int ServerTimeoutMs = 2000;
+
+    internal static TcpClient? ConnectToServer()
     {
         if (!Uri.TryCreate(_instance.GetString("DiscoveryServer"), UriKind.Absolute, out var url)) return null;
         var client = new TcpClient();
         try
         {
-            if (client.ConnectAsync(url.Host, url.Port).Wait(timeoutMs)) return client;
+            if (client.ConnectAsync(url.Host, url.Port).Wait(ServerTimeoutMs)) return client;
         }
         catch (Exception) { }
         client.Dispose();
@@ -56,12 +59,11 @@ public sealed class OMTDiscovery
 
     public string[] GetAddresses()
     {
-        // One slow answer would mark every source lost, so the server gets the same time as a receiver.
-        using var client = OMTSettings.ConnectToServer(2000);
+        using var client = OMTSettings.ConnectToServer();
         if (client == null) return [];
         try
         {
-            client.ReceiveTimeout = 2000;
+            client.ReceiveTimeout = OMTSettings.ServerTimeoutMs;
             var stream = client.GetStream();
             stream.Write("LIST\n"u8);
             return new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
@@ -103,7 +105,7 @@ public sealed class OMTReceive : IDisposable
 
     private void ReadFrames(string address, OMTFrameType frameTypes)
     {
-        using var client = OMTSettings.ConnectToServer(2000);
+        using var client = OMTSettings.ConnectToServer();
         if (client == null) return;
         using var registration = _cts.Token.Register(client.Dispose);
         try
